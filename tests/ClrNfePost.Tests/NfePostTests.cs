@@ -41,10 +41,10 @@ public class NfePostTests
     }
 
     [Fact]
-    public void RefusedConnectionComesBackAsMessage()
+    public void RefusedConnectionThrowsItsMessage()
     {
         string url = FreeUrl();
         var refused = Record.Exception(() => WebRequest.Create(url).GetResponse());
-        Assert.Equal(refused.Message, UserDefinedFunctions.NfePost(url).Value);
+        Assert.Equal(refused.Message, Assert.Throws<WebException>(() => UserDefinedFunctions.NfePost(url)).Message);
     }
 }

@@ -74,9 +74,9 @@ public class UserDefinedFunctions
             }
             return (SqlString)sb.ToString();
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            return (SqlString)ex.Message.ToString();
+            throw;
         }
         finally
         {
