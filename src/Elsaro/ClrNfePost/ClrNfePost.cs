@@ -74,10 +74,6 @@ public class UserDefinedFunctions
             }
             return (SqlString)sb.ToString();
         }
-        catch (Exception)
-        {
-            throw;
-        }
         finally
         {
             
