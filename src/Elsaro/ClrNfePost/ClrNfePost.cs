@@ -61,8 +61,7 @@ public class UserDefinedFunctions
 
             response = req.GetResponse();
             Stream stream = response.GetResponseStream();
-            Encoding enc = System.Text.Encoding.Default;
-            sr = new StreamReader(stream, enc);
+            sr = new StreamReader(stream, Encoding.Default);
             Char[] read = new Char[256];
             int count = sr.Read(read, 0, 256);
             StringBuilder sb = new StringBuilder();
