@@ -71,7 +71,7 @@ public class UserDefinedFunctions
                 sb.Append(new string(read, 0, count));
                 count = sr.Read(read, 0, 256);
             }
-            return (SqlString)sb.ToString();
+            return sb.ToString();
         }
         finally
         {
