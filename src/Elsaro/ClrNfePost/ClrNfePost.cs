@@ -63,13 +63,13 @@ public class UserDefinedFunctions
             Stream stream = response.GetResponseStream();
             sr = new StreamReader(stream, Encoding.Default);
             Char[] read = new Char[256];
-            int count = sr.Read(read, 0, 256);
+            int count = sr.Read(read, 0, read.Length);
             StringBuilder sb = new StringBuilder();
 
             while (count > 0)
             {
                 sb.Append(new string(read, 0, count));
-                count = sr.Read(read, 0, 256);
+                count = sr.Read(read, 0, read.Length);
             }
             return sb.ToString();
         }
